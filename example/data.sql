@@ -1,0 +1,14 @@
+SET DATEFORMAT ymd INSERT INTO Department (idDepartment, name, deletedAt) Values('1', 'Finance', NULL);
+SET DATEFORMAT ymd INSERT INTO Department (idDepartment, name, deletedAt) Values('2', 'Human Resources', NULL);
+
+SET DATEFORMAT ymd INSERT INTO Employees (idEmployees, number, name, rhEmployeeNumber, idDepartment, enable, typeOfApproval, isPensioner, isDeceased, deletedAt) Values('1', '101', 'Ana Silva', 'RH101', '1', '1', '0', '1', '0', NULL);
+SET DATEFORMAT ymd INSERT INTO Employees (idEmployees, number, name, rhEmployeeNumber, idDepartment, enable, typeOfApproval, isPensioner, isDeceased, deletedAt) Values('2', '102', 'Bruno Costa', 'RH102', '2', '1', '3', '1', '0', NULL);
+SET DATEFORMAT ymd INSERT INTO Employees (idEmployees, number, name, rhEmployeeNumber, idDepartment, enable, typeOfApproval, isPensioner, isDeceased, deletedAt) Values('3', '103', 'Carla Dias', 'RH103', '1', '1', '4', '1', '0', NULL);
+SET DATEFORMAT ymd INSERT INTO Employees (idEmployees, number, name, rhEmployeeNumber, idDepartment, enable, typeOfApproval, isPensioner, isDeceased, deletedAt) Values('4', '104', 'Daniel Faria', 'RH104', '2', '1', '0', '0', '0', NULL);
+SET DATEFORMAT ymd INSERT INTO Employees (idEmployees, number, name, rhEmployeeNumber, idDepartment, enable, typeOfApproval, isPensioner, isDeceased, deletedAt) Values('5', '105', 'Eva Gomes', 'RH105', '1', '1', '0', '1', '1', NULL);
+
+SET DATEFORMAT ymd INSERT INTO EmployeesProofOfLife (idEmployeesProofOfLife, idEmployees, dateProofOfLife, dateNextProofOfLife, dateRealProofOfLife, notes, valid, deletedAt) Values('1', '1', '2020-03-01 00:00:00', '2021-03-01 00:00:00', '2020-03-05 00:00:00', 'First proof', '1', NULL);
+SET DATEFORMAT ymd INSERT INTO EmployeesProofOfLife (idEmployeesProofOfLife, idEmployees, dateProofOfLife, dateNextProofOfLife, dateRealProofOfLife, notes, valid, deletedAt) Values('2', '1', '2021-03-01 00:00:00', '2090-03-01 00:00:00', '2021-03-02 00:00:00', 'Renewed', '1', NULL);
+SET DATEFORMAT ymd INSERT INTO EmployeesProofOfLife (idEmployeesProofOfLife, idEmployees, dateProofOfLife, dateNextProofOfLife, dateRealProofOfLife, notes, valid, deletedAt) Values('3', '2', '2021-05-10 00:00:00', '2021-06-10 00:00:00', '2021-05-10 00:00:00', 'Not made', '1', NULL);
+SET DATEFORMAT ymd INSERT INTO EmployeesProofOfLife (idEmployeesProofOfLife, idEmployees, dateProofOfLife, dateNextProofOfLife, dateRealProofOfLife, notes, valid, deletedAt) Values('4', '4', '2021-02-01 00:00:00', '2021-03-01 00:00:00', '2021-04-01 00:00:00', 'Late', '1', NULL);
+SET DATEFORMAT ymd INSERT INTO EmployeesProofOfLife (idEmployeesProofOfLife, idEmployees, dateProofOfLife, dateNextProofOfLife, dateRealProofOfLife, notes, valid, deletedAt) Values('5', '3', '2020-06-01 00:00:00', '2021-03-01 00:00:00', '2020-06-02 00:00:00', 'Deleted', '1', '2020-07-01 00:00:00');
