@@ -147,7 +147,7 @@ namespace Data
         private static string SQL_DEL_VacationsWithJustification = "SET DATEFORMAT ymd UPDATE Vacations SET deletedAt = '{1}', observations = '{2}' " +
                                                  "WHERE deletedAt IS NULL AND idVacations = '{0}'";
 
-        private static string SQL_DEL_Employee_RFIDCards = "SET DATEFORMAT ymd UPDATE EmployeeRFIDCards SET deletedAt = '{2}' " +
+        private static string SQL_DEL_Employee_RFIDCards = "SET DATEFORMAT ymd UPDATE EmployeesRfidCards SET deletedAt = '{2}' " +
                                                      "WHERE deletedAt IS NULL AND idEmployees = '{0}' AND idRFIDCards = '{1}'";
 
         private static string SQL_DEL_RFIDCard = "SET DATEFORMAT ymd UPDATE RfidCards SET deletedAt = '{1}' " +
